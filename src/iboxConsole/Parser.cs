@@ -11,9 +11,12 @@ namespace iboxConsole
             List<string> result = new List<string>();
             string word = "";
             bool escape = false;
+            bool quoted = false;
             foreach (var chr in fullString)
             {
-                if (chr == ';' && !escape)
+                if (chr == '"')
+                    quoted = !quoted;
+                if (chr == ';' && !escape && !quoted)
                 {
                     result.Add(word);
                     word = "";
@@ -142,7 +145,10 @@ namespace iboxConsole
                     word += chr;
                 }
             }
-            result.Add(word);
+            if (word != "" || result.Count == 0)
+            {
+                result.Add(word);
+            }
             return result;
         }
     }
