@@ -6,7 +6,7 @@ using Xunit;
 
 namespace iboxConsole.Tests
 {
-    // Runs the built iboxConsole as its own process, as a cash register does, with a temp folder of the test's own
+    // Runs the built iboxConsole as its own process, as a cash register in Russia does, with a temp folder of the test's own
     public abstract class ConsoleRun
     {
         private readonly string tempDir = Directory.CreateTempSubdirectory("iboxConsole.Tests").FullName;
@@ -24,6 +24,7 @@ namespace iboxConsole.Tests
             if (commands != null)
                 start.ArgumentList.Add(commands);
             start.Environment["TMPDIR"] = tempDir;
+            start.Environment["LANG"] = "ru_RU.UTF-8";
 
             using (var process = Process.Start(start))
             {

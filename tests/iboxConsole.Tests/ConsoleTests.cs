@@ -20,7 +20,7 @@ namespace iboxConsole.Tests
             Assert.Contains("ibox_Enable_success:1", lines);
             Assert.Contains("ibox_StartPayment_success:1", lines);
             Assert.Equal(value(lines, "ibox_TransactionStarted_transactionID"), value(lines, "ibox_PaymentFinished_transactionID"));
-            Assert.Contains("Итого: 100.10 р", value(lines, "ibox_PaymentFinished_slip"));
+            Assert.Contains("Итого: 100,10 р", value(lines, "ibox_PaymentFinished_slip"));
             Assert.Equal("ibox_PaymentFinished_success:1", lines.Last());
         }
 
@@ -40,8 +40,8 @@ namespace iboxConsole.Tests
         {
             var id = value(run(signIn + "Enable P17; StartPayment 100.10"), "ibox_PaymentFinished_transactionID");
 
-            var returned = run(signIn + "StartReverse return " + id + " 40");
-            Assert.Contains("Итого: 40.00 р", value(returned, "ibox_PaymentFinished_slip"));
+            var returned = run(signIn + "StartReverse return " + id + " 40.50");
+            Assert.Contains("Итого: 40,50 р", value(returned, "ibox_PaymentFinished_slip"));
             Assert.Equal("ibox_PaymentFinished_success:1", returned.Last());
 
             var aboveRemaining = run(signIn + "StartReverse cancelCNP " + id + " 70");
@@ -49,7 +49,7 @@ namespace iboxConsole.Tests
             Assert.Equal("ibox_REQUEST_FAILED_success:0", aboveRemaining.Last());
 
             var cancelled = run(signIn + "StartReverse CANCEL " + id);
-            Assert.Contains("Итого: 60.10 р", value(cancelled, "ibox_PaymentFinished_slip"));
+            Assert.Contains("Итого: 59,60 р", value(cancelled, "ibox_PaymentFinished_slip"));
             Assert.Equal("ibox_PaymentFinished_success:1", cancelled.Last());
         }
 
