@@ -120,7 +120,7 @@ namespace iboxConsole
             try
             {
                 ReverseMode reverseMode = (ReverseMode)Enum.Parse(typeof(ReverseMode), mode, true);
-                decimal? value = !String.IsNullOrEmpty(amount) ? new Nullable<decimal>(Decimal.Parse(amount, System.Globalization.CultureInfo.InvariantCulture)) : new decimal?();
+                decimal? value = !String.IsNullOrEmpty(amount) ? Decimal.Parse(amount, System.Globalization.CultureInfo.InvariantCulture) : null;
                 mPaymentController.StartReverse(transactionID, reverseMode, value);
                 printSuccess("StartReverse", true);
             }
